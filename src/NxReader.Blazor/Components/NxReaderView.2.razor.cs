@@ -1,0 +1,51 @@
+using Microsoft.AspNetCore.Components;
+using NextUI.Abstractions;
+using NextUI.Blazor.Services.Theming;
+using NxReader.Blazor.Formats.Epub;
+using NxReader.Blazor.Services;
+using NxReader.Blazor.Services.Search;
+using NxReader.Blazor.Services.Text;
+using NxReader.Core;
+using NxReader.Core.Cfi;
+using System;
+using System.Text.Json;
+
+#nullable enable
+namespace NxReader.Blazor.Components;
+
+public partial class NxReaderView : ComponentBase, IDisposable
+{
+    private void EnsureSidebarBookRetained()
+    {
+        if (string.IsNullOrWhiteSpace(BookId))
+            return;
+
+        if (string.Equals(_retainedSidebarBookId, BookId, StringComparison.Ordinal))
+            return;
+
+        if (!string.IsNullOrWhiteSpace(_retainedSidebarBookId))
+            SidebarState.ReleaseBook(_retainedSidebarBookId);
+
+        SidebarState.RetainBook(BookId);
+        _retainedSidebarBookId = BookId;
+    }
+
+    private async void OnThemeChanged()
+    {
+        try
+        {
+            await InvokeAsync(async () =>
+            {
+                if (string.IsNullOrEmpty(_frameId))
+                {
+                    return;
+                }
+
+                await ApplyStylesBatchAsync();
+            });
+        }
+        catch
+        {
+        }
+    }
+}
