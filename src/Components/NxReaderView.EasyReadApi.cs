@@ -329,6 +329,13 @@ public partial class NxReaderView
         return "true";
     }
 
+    private static bool IsSameCfiPosition(string? a, string? b)
+    {
+        if (a is null || b is null)
+            return false;
+        return string.Equals(a, b, StringComparison.Ordinal) || CfiFragment.CompareStrings(a, b) == 0;
+    }
+
     private static string? GetJsonString(JsonElement root, string propertyName)
     {
         return root.TryGetProperty(propertyName, out var value) && value.ValueKind == JsonValueKind.String

@@ -6,11 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using NxReader.Blazor.Shared;
-using NxReader.Core.Enums;
 using NxReader.Core.Models;
 using NxReader.Core.Services;
-using NxReader.Core.Themes;
 
 namespace NxReader.Blazor.Components;
 

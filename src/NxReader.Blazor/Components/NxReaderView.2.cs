@@ -292,7 +292,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 {
                     await JsBridge.RestoreCfiAsync(_frameId, _pendingRestoreCfiAfterPagination);
                     await WaitForContentLayoutStableAsync();
-                    await RefreshViewportBookmarkContextAsync(force: true);
+                    await RefreshViewportBookmarkContextAsync(updateBookmarkState: true);
                 }
             }
             catch

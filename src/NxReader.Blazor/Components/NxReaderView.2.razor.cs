@@ -1,12 +1,6 @@
 using Microsoft.AspNetCore.Components;
-using NextUI.Abstractions;
-using NextUI.Blazor.Services.Theming;
-using NxReader.Blazor.Formats.Epub;
 using NxReader.Blazor.Services;
-using NxReader.Blazor.Services.Search;
-using NxReader.Blazor.Services.Text;
 using NxReader.Core;
-using NxReader.Core.Cfi;
 using System;
 using System.Text.Json;
 

@@ -8,36 +8,18 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using NextUI.Blazor.Components;
-using NextUI.Services;
 using NxReader.Blazor.Services;
-using NxReader.Core.Common;
 using NxReader.Core.Models;
-using NxReader.Core.ReadAloud;
-using NxReader.Core.Utilities;
 
 namespace NxReader.Blazor.Components;
 
 public partial class NxReaderView : ComponentBase, IDisposable
 {
-    [Inject] private NxReaderService ReaderService { get; set; } = default!;
-    [Inject] private IBookmarkStore BookmarkStore { get; set; } = default!;
     [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
-    [Inject] private NextUI.Service.LocalizationService LocalizationService { get; set; } = default!;
-    [Parameter] public string Source { get; set; } = default!;
-    [Parameter] public SourceType SourceType { get; set; } = SourceType.FilePath;
-    [Parameter] public ReaderPageStyle? PageStyle { get; set; }
-    [Parameter] public IReadAloudPlugin? ReadAloudPlugin { get; set; }
-    [Parameter] public RenderFragment? HeaderExtra { get; set; }
     [Parameter] public EventCallback OnClose { get; set; }
     [Parameter] public bool BookMode { get; set; } = true;
     [Parameter] public EventCallback<bool> BookModeChanged { get; set; }
-    [Parameter] public bool UseNavBarSlots { get; set; }
     [CascadingParameter(Name = "HasNavBar")] public bool HasNavBarHeader { get; set; }
-    [Parameter] public RenderFragment? NavBarActionsContent { get; set; }
-    /// <summary>
-    /// When true, the built-in header actions are not handed to the navigation bar slots (useful for embedded readers that manage their own navigation controls).
-    /// </summary>
-    [Parameter] public bool SuppressDefaultActions { get; set; }
 
     private const string CssScope = "b-1iirp229kv";
 

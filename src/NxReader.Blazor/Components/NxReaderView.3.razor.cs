@@ -5,18 +5,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using NextUI.Blazor.Components;
-using NextUI.Blazor.Localization;
-using NextUI.Blazor.Services.Navigation;
 using NxReader.Core.Models;
-using NxReader.Core.Navigation;
-using NxReader.Core.Pagination;
-using NxReader.Core.Parsing;
-using NxReader.Core.Parsing.Zip;
-using NxReader.Core.Parsing.Epub;
-using NxReader.Core.Search;
 using NxReader.Core.Services;
-using NxReader.Core.Themes;
-using NxReader.Core.Utilities;
 
 namespace NxReader.Blazor.Components;
 
@@ -128,19 +118,6 @@ public partial class NxReaderView : ComponentBase, IDisposable
         bool CanCancel);
     private sealed record PrepareTtsResult(SentenceDto[] Sentences, int StartIndex);
     private sealed record SentenceDto(int Index, string Text);
-    private sealed partial record ReadFileRequest
-    {
-        private readonly string? url;
-        private readonly string? responseType;
-        private readonly string? mimeType;
-
-        public ReadFileRequest(string? Url, string? ResponseType, string? MimeType)
-        {
-            url = Url;
-            responseType = ResponseType;
-            mimeType = MimeType;
-        }
-    }
     private int _positionLoadGeneration = -1;
     private int _currentChapterPaginationGeneration = -1;
     private NxReader.Core.Models.CfiFragmentList _cfiFragments = new((IEnumerable<CfiFragment>?)null);

@@ -6,8 +6,8 @@ public partial class NxReaderView : ComponentBase, IDisposable
 {
     private sealed partial record ReadFileRequest(
         string Url,
-        string ResponseType,
-        string MimeType);
+        string? ResponseType,
+        string? MimeType);
 
     private enum ReaderPanel
     {

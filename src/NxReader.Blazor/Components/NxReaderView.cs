@@ -67,15 +67,15 @@ public partial class NxReaderView : ComponentBase, IDisposable
             case "chapter":
                 if (_paginationData?.ChapterRanges.TryGetValue(ChapterIndex, out var cr) == true)
                 {
-                    if (cr.startPage == 0 && cr.count >= _paginationData.TotalPages)
+                    if (cr.StartIndex == 0 && cr.Count >= _paginationData.TotalPages)
                     {
                         _cfiFragments.ClearAll();
                     }
-                    else if (cr.startPage < _paginationData.AllCfis.Count &&
-                             cr.startPage + cr.count - 1 < _paginationData.AllCfis.Count)
+                    else if (cr.StartIndex < _paginationData.AllCfis.Count &&
+                             cr.StartIndex + cr.Count - 1 < _paginationData.AllCfis.Count)
                     {
-                        var startCfi = _paginationData.AllCfis[cr.startPage];
-                        var endCfi = _paginationData.AllCfis[Math.Min(cr.startPage + cr.count - 1, _paginationData.AllCfis.Count - 1)];
+                        var startCfi = _paginationData.AllCfis[cr.StartIndex];
+                        var endCfi = _paginationData.AllCfis[Math.Min(cr.StartIndex + cr.Count - 1, _paginationData.AllCfis.Count - 1)];
                         _cfiFragments.ClearRange(startCfi, endCfi);
                     }
                 }

@@ -600,7 +600,7 @@ if (scrollContainer) {{
                     return;
 
                 ActivePanel = ReaderPanel.None;
-                await JumpToBookmarkAsync(bookmark, refreshNavigationNotice: true);
+                await JumpToBookmarkAsync(bookmark);
             }
             catch (Exception ex)
             {
@@ -623,14 +623,14 @@ if (scrollContainer) {{
             return false;
         if (!_paginationData.ChapterRanges.TryGetValue(ChapterIndex, out var range))
             return false;
-        if (range.PageCount <= 0)
+        if (range.Count <= 0)
             return false;
 
-        var chapterCfis = new List<string>(range.PageCount);
-        for (var i = range.StartIndex; i < range.StartIndex + range.PageCount && i < _paginationData.AllCfis.Count; i++)
+        var chapterCfis = new List<string>(range.Count);
+        for (var i = range.StartIndex; i < range.StartIndex + range.Count && i < _paginationData.AllCfis.Count; i++)
             chapterCfis.Add(_paginationData.AllCfis[i]);
 
-        targetPage = Math.Clamp(FindContainingPageIndex(chapterCfis, cfi) + 1, 1, range.PageCount);
+        targetPage = Math.Clamp(FindContainingPageIndex(chapterCfis, cfi) + 1, 1, range.Count);
         return true;
     }
 
@@ -684,7 +684,7 @@ if (scrollContainer) {{
         if (_paginationData is null)
             return false;
 
-        if (!_paginationData.ChapterRanges.TryGetValue(chapterIndex, out var range) || range.PageCount <= 0)
+        if (!_paginationData.ChapterRanges.TryGetValue(chapterIndex, out var range) || range.Count <= 0)
             return false;
 
         // The active chapter is only ready once it was paginated for the current load.
@@ -701,9 +701,9 @@ if (scrollContainer) {{
 
         if (_paginationData is not null
             && _paginationData.ChapterRanges.TryGetValue(chapterIndex, out var range)
-            && range.PageCount > 0)
+            && range.Count > 0)
         {
-            return range.PageCount;
+            return range.Count;
         }
 
         return 0;

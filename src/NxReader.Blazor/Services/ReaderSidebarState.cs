@@ -71,7 +71,7 @@ public sealed class ReaderSidebarState : IReaderSidebarState
     // ---- writes (the shell calls these) ----
 
     /// <summary>Refreshes the per-book metadata (book, chapter index) and resets derived state.</summary>
-    public void SetBook(string bookId, BookInfo book, int chapterIndex)
+    public void SetBook(string bookId, BookInfo? book, int chapterIndex)
     {
         var state = GetOrCreate(bookId);
         state.Book = book;

@@ -117,7 +117,7 @@ public sealed class ReaderShellRouteCoordinator
                     closedReaderRoute.ContentType,
                     closedReaderRoute.ContentId,
                     out var disposition) &&
-                disposition == ReaderShellRouteExitDisposition.ReturnToMainTab)
+                disposition == ReaderShellRouteExitDisposition.ReturnedToMain)
             {
                 if (!string.Equals(_globalPages.ActivePageId, "main", StringComparison.Ordinal))
                     _globalPages.SwitchTo("main");

@@ -262,7 +262,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
             return false;
 
         var pageIndex = Math.Clamp(_chapterPage - 1, 0, range.Count - 1);
-        var globalIndex = range.Start + pageIndex;
+        var globalIndex = range.StartIndex + pageIndex;
         if (globalIndex < 0 || globalIndex >= _paginationData.AllCfis.Count)
             return false;
 
@@ -345,10 +345,10 @@ public partial class NxReaderView : ComponentBase, IDisposable
     private ReaderNavigationNotice? BuildRequestedNavigationNotice()
     {
         if (_pendingBookmarkNavigation is not null)
-            return new ReaderNavigationNotice(L("Reader.NavigationPreparing"), L("Reader.NavigationPreparingBookmark"), ShowSpinner: true);
+            return new ReaderNavigationNotice(L("Reader.NavigationPreparing"), L("Reader.NavigationPreparingBookmark"), CanCancel: true);
 
         if (_pendingPagedNavigation is not null)
-            return new ReaderNavigationNotice(L("Reader.NavigationPreparing"), L("Reader.NavigationPreparingPage"), ShowSpinner: true);
+            return new ReaderNavigationNotice(L("Reader.NavigationPreparing"), L("Reader.NavigationPreparingPage"), CanCancel: true);
 
         return null;
     }

@@ -6,9 +6,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using NxReader.Core.Contracts;
 using NxReader.Core.Contracts.Plugins;
-using NxReader.Core.Formats;
 using NxReader.Core.Models;
-using NxReader.Blazor.Content;
 using NxReader.Blazor.Services;
 
 namespace NxReader.Blazor.Components;
@@ -497,7 +495,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         return resolvedPage > 0 ? resolvedPage : null;
     }
 
-    private ReadingPosition CreateReadingPosition(int chapterIndex, string? cfi, int? pageNumber = null)
+    private ReadingPosition CreateReadingPosition(int chapterIndex, string? cfi = null, int? pageNumber = null)
         => new(
             BookId: BookId,
             ChapterIndex: chapterIndex,
