@@ -1,0 +1,81 @@
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using NextUI.Core;
+using NxReader.Blazor;
+using NxReader.Blazor.Components;
+using NxReader.Blazor.Services;
+using NxReader.Core;
+using NxReader.Core.Contracts;
+using NxReader.Core.Services;
+
+namespace NxReader.Tests.Components;
+
+/// <summary>NxReaderView's menus and style drawer, rendered through the NextUI stand-in's components (no JavaScript).</summary>
+public sealed class NxReaderViewRenderTests : BunitContext
+{
+    private readonly NxReaderOptions _options = new() { DataDirectory = Directory.CreateTempSubdirectory("nxreader-view-").FullName };
+    private readonly ReaderThemeOverride _themeOverride = new();
+    private readonly IRenderedComponent<NxReaderView> _view;
+
+    public NxReaderViewRenderTests()
+    {
+        TestEpub.Write(_options.DataDirectory, "b1");
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        Services.AddSingleton(_options);
+        Services.AddSingleton<IBookContentProvider, EpubBookContentProvider>();
+        Services.AddSingleton<IReadingPositionStore, ReadingPositionStore>();
+        Services.AddSingleton<IBookmarkStore, BookmarkStore>();
+        Services.AddSingleton<IReadProgressService, ReadProgressService>();
+        Services.AddSingleton<IReadingStyleService, ReadingStyleService>();
+        Services.AddSingleton<IFontService, FontService>();
+        Services.AddSingleton<IReaderJsBridge, ReaderJsBridge>();
+        Services.AddSingleton<IReaderSidebarState, ReaderSidebarState>();
+        Services.AddSingleton<IReaderThemeOverride>(_themeOverride);
+        Services.AddSingleton<IThemeState, ThemeState>();
+        Services.AddSingleton<INextUILocalizer>(new NextUILocalizer(ReaderStrings.English));
+
+        _view = Render<NxReaderView>(ps => ps.Add(p => p.BookId, "b1"));
+        _view.WaitForAssertion(() => Assert.Equal("Test Book · Ann Author", _view.Find(".reader-header-title").TextContent));
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Directory.Delete(_options.DataDirectory, recursive: true);
+    }
+
+    [Fact]
+    public void The_menu_opens_the_chapters_drawer_and_closes()
+    {
+        _view.Find("button.reader-action-btn--menu").Click();
+        var items = _view.FindAll("[role=menuitem]");
+        Assert.Equal("Back", items[0].TextContent);
+        Assert.True(items[1].HasAttribute("disabled")); // no chapter before the first
+
+        items.Single(i => i.TextContent == "Chapters").Click();
+        Assert.Empty(_view.FindAll("[role=menu]"));
+        Assert.Equal("Chapters", _view.Find(".sx-drawer-title").TextContent);
+        Assert.Equal(["1. Chapter 1 Title", "2. Chapter 2 Title"], _view.FindAll(".reader-panel-row").Select(r => r.TextContent.Trim()));
+
+        _view.Find(".sx-drawer-close").Click();
+        Assert.Empty(_view.FindAll(".sx-drawer"));
+    }
+
+    [Fact]
+    public async Task The_style_drawer_applies_and_saves_theme_and_switches()
+    {
+        _view.Find("button.reader-action-btn:not(.reader-action-btn--menu)").Click();
+        Assert.Equal("Reading style", _view.Find(".sx-drawer-title").TextContent);
+
+        _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").Click();
+        _view.Find(".style-toggle input[role=switch]").Change(true); // invert, enabled by the preset
+        _view.WaitForAssertion(() => Assert.Contains("style-theme-btn--active", _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").ClassName));
+
+        var saved = await Services.GetRequiredService<IReadingStyleService>().LoadAsync();
+        Assert.Equal(("paper", true), (saved.Theme, saved.IsThemeInverted));
+        Assert.Equal("#1f1a1a", _themeOverride.BackgroundSeedHex); // the inverted paper background reaches the shell
+        Assert.Contains("--reader-bg: #1f1a1a", _view.Find(".reader-page").GetAttribute("style"));
+        Assert.Contains(JSInterop.Invocations, i => i.Identifier == "easyreadHost.applyCssStylesBatch");
+    }
+}
