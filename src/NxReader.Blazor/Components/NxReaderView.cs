@@ -430,7 +430,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
 
             // If jumpToLastPage is pending, load chapter content at end (no saved CFI yet)
             var scrollToEnd = _pendingChapterFraction is >= 0.99;
-            if (scrollToEnd) _pendingChapterFraction = null;
+            if (scrollToEnd) { _pendingChapterFraction = null; _pendingRestoreCfiAfterPagination = null; }
 
             _transitionWaitForLastPage = scrollToEnd;
             _contentViewSrcdoc =
