@@ -70,10 +70,14 @@ public sealed class NxReaderViewRenderTests : BunitContext
 
         _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").Click();
         _view.Find(".style-toggle input[role=switch]").Change(true); // invert, enabled by the preset
-        _view.WaitForAssertion(() => Assert.Contains("style-theme-btn--active", _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").ClassName));
+        Assert.Contains("style-theme-btn--active", _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").ClassName);
 
-        var saved = await Services.GetRequiredService<IReadingStyleService>().LoadAsync();
-        Assert.Equal(("paper", true), (saved.Theme, saved.IsThemeInverted));
+        var styles = Services.GetRequiredService<IReadingStyleService>();
+        await _view.WaitForAssertionAsync(async () =>
+        {
+            var saved = await styles.LoadAsync();
+            Assert.Equal(("paper", true), (saved.Theme, saved.IsThemeInverted));
+        });
         Assert.Equal("#1f1a1a", _themeOverride.BackgroundSeedHex); // the inverted paper background reaches the shell
         Assert.Contains("--reader-bg: #1f1a1a", _view.Find(".reader-page").GetAttribute("style"));
         Assert.Contains(JSInterop.Invocations, i => i.Identifier == "easyreadHost.applyCssStylesBatch");
