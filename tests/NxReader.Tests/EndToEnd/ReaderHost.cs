@@ -26,7 +26,7 @@ public sealed class ReaderHost : IDisposable
         var project = Path.Combine(Root, "examples/NxReader.Host");
         _host = Process.Start(new ProcessStartInfo("dotnet")
         {
-            ArgumentList = { Path.Combine(project, "bin", configuration, "net10.0", "NxReader.Host.dll"), "--urls", BaseUrl, "--NxReader:DataDirectory", DataDirectory },
+            ArgumentList = { Path.Combine(project, "bin", configuration, "net10.0", "NxReader.Host.dll"), "--urls", BaseUrl, "--NxReader:DataDirectory", DataDirectory, "--Ai:digest:ApiKey", "stand-in" },
             WorkingDirectory = project,
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -62,7 +62,7 @@ public sealed class ReadingTests(ReaderHost host)
     }
 
     [Fact]
-    public void The_sidebar_moves_the_reader_and_follows_it()
+    public void The_sidebar_moves_the_reader_follows_it_and_shows_the_digest()
     {
         TestEpub.Write(host.DataDirectory, "sidebar", paragraphs: 6);
         host.OpenReader("sidebar", expectedText: "Chapter 1 paragraph 1.");
@@ -73,5 +73,9 @@ public sealed class ReadingTests(ReaderHost host)
 
         host.Menu("Previous chapter");
         host.WaitFor(_ => host.Text(".reader-sidebar-item--current").Contains("Chapter 1 Title"));
+
+        host.WaitFor(d => d.FindElements(By.CssSelector(".reader-sidebar-tab")).Single(t => t.Text.Contains("Digest"))).Click();
+        host.Click(".reader-sidebar-action");
+        host.WaitFor(_ => host.Text(".reader-sidebar-digest").StartsWith("Chapter 1 Heading Chapter 1 paragraph 1."));
     }
 }
