@@ -36,7 +36,11 @@ public sealed class NxReaderViewRenderTests : BunitContext
         Services.AddSingleton<INextUILocalizer>(new NextUILocalizer(ReaderStrings.English));
 
         _view = Render<NxReaderView>(ps => ps.Add(p => p.BookId, "b1"));
-        _view.WaitForAssertion(() => Assert.Equal("Test Book · Ann Author", _view.Find(".reader-header-title").TextContent));
+        _view.WaitForAssertion(() =>
+        {
+            Assert.Equal("Test Book · Ann Author", _view.Find(".reader-header-title").TextContent);
+            Assert.Equal("1/2", _view.Find(".status-chapter").TextContent); // loaded: the header actions are there
+        });
     }
 
     protected override void Dispose(bool disposing)
@@ -45,10 +49,18 @@ public sealed class NxReaderViewRenderTests : BunitContext
         Directory.Delete(_options.DataDirectory, recursive: true);
     }
 
+    // The view's loading continues on the thread pool after it shows; a click that meets a render in flight is repeated.
+    private void ClickUntil(string css, Func<bool> done) => _view.WaitForAssertion(() =>
+    {
+        if (!done())
+            _view.Find(css).Click();
+        Assert.True(done());
+    });
+
     [Fact]
     public void The_menu_opens_the_chapters_drawer_and_closes()
     {
-        _view.Find("button.reader-action-btn--menu").Click();
+        ClickUntil("button.reader-action-btn--menu", () => _view.FindAll("[role=menuitem]").Count > 0);
         var items = _view.FindAll("[role=menuitem]");
         Assert.Equal("Back", items[0].TextContent);
         Assert.True(items[1].HasAttribute("disabled")); // no chapter before the first
@@ -65,8 +77,7 @@ public sealed class NxReaderViewRenderTests : BunitContext
     [Fact]
     public async Task The_style_drawer_applies_and_saves_theme_and_switches()
     {
-        _view.Find("button.reader-action-btn:not(.reader-action-btn--menu)").Click();
-        Assert.Equal("Reading style", _view.Find(".sx-drawer-title").TextContent);
+        ClickUntil("button.reader-action-btn:not(.reader-action-btn--menu)", () => _view.FindAll(".sx-drawer-title").Any(t => t.TextContent == "Reading style"));
 
         _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").Click();
         _view.Find(".style-toggle input[role=switch]").Change(true); // invert, enabled by the preset
