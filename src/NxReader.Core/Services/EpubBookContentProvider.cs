@@ -36,7 +36,7 @@ public sealed partial class EpubBookContentProvider(NxReaderOptions options) : I
             if (source.Contains(':') || source.StartsWith('/'))
                 return m.Value;
             var entry = ResolveEntry(chapterFolder, Uri.UnescapeDataString(source));
-            return m.Groups["head"].Value + Uri.EscapeDataString(epubPath).Replace("%2F", "/") + "/" + Uri.EscapeDataString(entry).Replace("%2F", "/") + m.Groups["tail"].Value;
+            return m.Groups["head"].Value + Uri.EscapeDataString(epubPath + "/" + entry).Replace("%2F", "/") + m.Groups["tail"].Value;
         });
     }
 
