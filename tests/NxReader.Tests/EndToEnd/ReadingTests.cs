@@ -41,9 +41,10 @@ public sealed class ReadingTests(ReaderHost host)
     }
 
     [Fact]
-    public void Back_saves_the_exact_position_and_reopening_returns_to_it()
+    public void Back_saves_the_exact_position_and_reopening_returns_to_it_as_a_tab_in_the_same_session()
     {
-        TestEpub.Write(host.DataDirectory, "closing", paragraphs: Paragraphs);
+        TestEpub.Write(host.DataDirectory, "closing", paragraphs: Paragraphs, title: "Closing Book");
+        TestEpub.Write(host.DataDirectory, "closing-other", title: "Other Book");
         host.OpenReader("closing", expectedText: "Chapter 1 paragraph 1.");
         host.WaitFor(_ => host.Page() is (1, > 2));
         host.PressInFrame(Keys.ArrowRight);
@@ -56,9 +57,32 @@ public sealed class ReadingTests(ReaderHost host)
         host.WaitFor(d => d.Url == host.BaseUrl + "/");
         Assert.Contains("\"PageNumber\":3", File.ReadAllText(Path.Combine(host.DataDirectory, "positions", "closing.json")));
 
-        host.OpenReader("closing");
+        // From Home again, without a reload: the reader opens as a tab at the saved page.
+        OpenFromHome("Closing Book");
         host.WaitFor(_ => host.Page().Page == 3);
         Assert.Equal(text, host.FrameText());
+
+        // Home tab, another book, straight back to the first tab, close the other: it opens again from Home.
+        Tab("Home").Click();
+        OpenFromHome("Other Book");
+        Tab("Closing Book").Click();
+        host.WaitFor(d => d.Url.Contains("/read/ebook/closing/") && ActiveTab() == "Closing Book");
+        host.Click("button[aria-label='Close Other Book']");
+        host.WaitFor(d => d.FindElements(By.CssSelector(".host-tab-title")).All(t => t.Text != "Other Book"));
+        Tab("Home").Click();
+        OpenFromHome("Other Book");
+        host.WaitFor(_ => host.FrameText().Contains("Chapter 1 paragraph 1."));
+    }
+
+    private IWebElement Tab(string title) => host.WaitFor(d => d.FindElements(By.CssSelector(".host-tab-title")).Single(t => t.Text == title));
+
+    private string ActiveTab() => host.Text(".host-tab--active .host-tab-title");
+
+    /// <summary>Clicks a book on Home and waits for its reader in the active tab.</summary>
+    private void OpenFromHome(string title)
+    {
+        host.WaitFor(d => d.FindElements(By.CssSelector(".host-library a")).Single(a => a.Text == title)).Click();
+        host.WaitFor(d => ActiveTab() == title && d.FindElements(By.CssSelector(".reader-status-bar")).Count > 0);
     }
 
     [Fact]
