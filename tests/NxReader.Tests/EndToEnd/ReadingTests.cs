@@ -47,6 +47,9 @@ public sealed class ReadingTests(ReaderHost host)
         TestEpub.Write(host.DataDirectory, "closing-other", title: "Other Book");
         host.OpenReader("closing", expectedText: "Chapter 1 paragraph 1.");
         host.WaitFor(_ => host.Page() is (1, > 2));
+        // Into the second chapter, past its first page.
+        host.Menu("Next chapter");
+        host.WaitFor(_ => host.Status().Chapter == "2/2" && host.Page() is (1, > 2));
         host.PressInFrame(Keys.ArrowRight);
         host.WaitFor(_ => host.Page().Page == 2);
         host.PressInFrame(Keys.ArrowRight);
@@ -55,11 +58,13 @@ public sealed class ReadingTests(ReaderHost host)
 
         host.Menu("Back");
         host.WaitFor(d => d.Url == host.BaseUrl + "/");
-        Assert.Contains("\"PageNumber\":3", File.ReadAllText(Path.Combine(host.DataDirectory, "positions", "closing.json")));
+        var saved = File.ReadAllText(Path.Combine(host.DataDirectory, "positions", "closing.json"));
+        Assert.Contains("\"ChapterIndex\":1", saved);
+        Assert.Contains("\"PageNumber\":3", saved);
 
-        // From Home again, without a reload: the reader opens as a tab at the saved page.
+        // From Home again, without a reload: the reader opens as a tab at the saved chapter and page.
         OpenFromHome("Closing Book");
-        host.WaitFor(_ => host.Page().Page == 3);
+        host.WaitFor(d => d.Url.EndsWith("/read/ebook/closing/1") && host.Status() == ("2/2", $"3/{host.Page().Pages}"));
         Assert.Equal(text, host.FrameText());
 
         // Home tab, another book, straight back to the first tab, close the other: it opens again from Home.
