@@ -48,24 +48,26 @@ public sealed class FrameAndEasyReadTests(ReaderHost host)
         host.WaitFor(d => d.Url == host.BaseUrl + "/");
     }
 
+    private void EasyRead(string mode) => host.WaitFor(d => d.FindElements(By.CssSelector(".host-easyread-bar button")).Single(b => b.Text == mode)).Click();
+
     [Fact]
     public void Easy_read_annotates_words_with_a_popup_and_translates_sentences()
     {
         TestEpub.Write(host.DataDirectory, "easy", paragraphs: 3);
         host.OpenReader("easy", expectedText: "Chapter 1 paragraph 1.");
 
-        host.WaitFor(d => d.FindElements(By.CssSelector(".host-easyread-bar button")).Single(b => b.Text == "Words")).Click();
+        EasyRead("Words");
         host.WaitFor(_ => host.InFrame(d => d.FindElements(By.CssSelector("ruby.nx-w rt")).Any(rt => rt.Text.StartsWith("[zh]"))));
         host.InFrame(d => { d.FindElements(By.CssSelector("ruby.nx-w")).First(r => r.Displayed).Click(); return true; });
         host.WaitFor(d => d.FindElement(By.CssSelector(".nxr-pop")).Displayed && host.Text(".nxr-pop-b").Contains("[zh]"));
 
-        host.WaitFor(d => d.FindElements(By.CssSelector(".host-easyread-bar button")).Single(b => b.Text == "Sentences")).Click();
+        EasyRead("Sentences");
         host.WaitFor(_ => host.FrameText().Contains("[zh] Chapter 1 paragraph 1."));
 
-        host.WaitFor(d => d.FindElements(By.CssSelector(".host-easyread-bar button")).Single(b => b.Text == "Parallel")).Click();
+        EasyRead("Parallel");
         host.WaitFor(_ => host.InFrame(d => d.FindElements(By.CssSelector(".er-parallel .er-pt")).Any(e => e.Text.StartsWith("[zh] Chapter 1 paragraph"))));
 
-        host.WaitFor(d => d.FindElements(By.CssSelector(".host-easyread-bar button")).Single(b => b.Text == "Off")).Click();
+        EasyRead("Off");
         host.WaitFor(_ => !host.FrameText().Contains("[zh]") && host.InFrame(d => d.FindElements(By.CssSelector("ruby.nx-w")).Count == 0));
     }
 }

@@ -4,8 +4,11 @@ namespace NxReader.Tests.EndToEnd;
 
 /// <summary>Bookmarks, reading style, progress and pagination, in the example host.</summary>
 [Collection(EndToEndCollection.Name)]
-public sealed class MarksStyleProgressTests(ReaderHost host)
+public sealed class MarksStyleProgressTests(ReaderHost host) : IDisposable
 {
+    // The style is shared by all books: each test here leaves the default one behind.
+    public void Dispose() => File.Delete(Path.Combine(host.DataDirectory, "style", "settings.json"));
+
     [Fact]
     public void The_bookmark_button_marks_the_page_and_the_drawer_lists_jumps_and_deletes()
     {
@@ -42,22 +45,15 @@ public sealed class MarksStyleProgressTests(ReaderHost host)
         host.OpenReader("style", expectedText: "Chapter 1 paragraph 1.");
         string FrameStyle(string property) => host.InFrame(d => (string)((IJavaScriptExecutor)d).ExecuteScript(
             "return getComputedStyle(document.documentElement)[arguments[0]]", property)!);
-        try
-        {
-            host.Click("button.reader-action-btn:has(.fa-text-height)");
-            host.WaitFor(d => d.FindElements(By.CssSelector(".style-theme-btn")).Single(b => b.Text == "Calm")).Click();
-            host.WaitFor(d => d.FindElements(By.CssSelector(".style-preset-btn")).First(b => b.Text == "2")).Click();
-            host.WaitFor(_ => FrameStyle("backgroundColor") == "rgb(244, 225, 198)" && FrameStyle("fontSize") == "32px");
-            host.WaitFor(d => d.FindElement(By.CssSelector(".host-topbar")).GetDomAttribute("style")!.Contains("#f4e1c6"));
+        host.Click("button.reader-action-btn:has(.fa-text-height)");
+        host.WaitFor(d => d.FindElements(By.CssSelector(".style-theme-btn")).Single(b => b.Text == "Calm")).Click();
+        host.WaitFor(d => d.FindElements(By.CssSelector(".style-preset-btn")).First(b => b.Text == "2")).Click();
+        host.WaitFor(_ => FrameStyle("backgroundColor") == "rgb(244, 225, 198)" && FrameStyle("fontSize") == "32px");
+        host.WaitFor(d => d.FindElement(By.CssSelector(".host-topbar")).GetDomAttribute("style")!.Contains("#f4e1c6"));
 
-            host.Driver.Navigate().Refresh();
-            host.WaitFor(_ => host.FrameText().Contains("Chapter 1 paragraph 1.")
-                              && FrameStyle("backgroundColor") == "rgb(244, 225, 198)" && FrameStyle("fontSize") == "32px");
-        }
-        finally
-        {
-            File.Delete(Path.Combine(host.DataDirectory, "style", "settings.json")); // the style is shared by all books
-        }
+        host.Driver.Navigate().Refresh();
+        host.WaitFor(_ => host.FrameText().Contains("Chapter 1 paragraph 1.")
+                          && FrameStyle("backgroundColor") == "rgb(244, 225, 198)" && FrameStyle("fontSize") == "32px");
     }
 
     [Fact]
@@ -67,22 +63,15 @@ public sealed class MarksStyleProgressTests(ReaderHost host)
         host.OpenReader("progress", expectedText: "Chapter 1 paragraph 1.");
         host.WaitFor(_ => host.Page() is (1, > 2));
         var pages = host.Page().Pages;
-        try
-        {
-            host.Click(".status-chapter"); // the status bar, beside its page counter
-            host.WaitFor(d => d.FindElement(By.CssSelector(".reader-scrubber .read-progress")).Displayed);
-            host.Change(".read-progress-input", "100");
-            host.WaitFor(_ => host.Page() == (pages, pages));
-            host.WaitFor(_ => host.Text(".status-completion").EndsWith('%'));
+        host.Click(".status-chapter"); // the status bar, beside its page counter
+        host.WaitFor(d => d.FindElement(By.CssSelector(".reader-scrubber .read-progress")).Displayed);
+        host.Change(".read-progress-input", "100");
+        host.WaitFor(_ => host.Page() == (pages, pages));
+        host.WaitFor(_ => host.Text(".status-completion").EndsWith('%'));
 
-            host.Menu("Pin progress bar");
-            host.Driver.Navigate().Refresh();
-            host.WaitFor(d => host.FrameText().Length > 0 && d.FindElement(By.CssSelector(".reader-scrubber--pinned .read-progress")).Displayed);
-        }
-        finally
-        {
-            File.Delete(Path.Combine(host.DataDirectory, "style", "settings.json"));
-        }
+        host.Menu("Pin progress bar");
+        host.Driver.Navigate().Refresh();
+        host.WaitFor(d => host.FrameText().Length > 0 && d.FindElement(By.CssSelector(".reader-scrubber--pinned .read-progress")).Displayed);
     }
 
     [Fact]
@@ -92,15 +81,8 @@ public sealed class MarksStyleProgressTests(ReaderHost host)
         host.OpenReader("pages", expectedText: "Chapter 1 paragraph 1.");
         host.WaitFor(_ => host.Page() is (1, > 1));
         var chapterPages = host.Page().Pages;
-        try
-        {
-            host.Click(".status-page");
-            host.WaitFor(_ => host.Page() is (1, var total) && total > 2 * chapterPages);
-            host.WaitFor(_ => Directory.GetFiles(Path.Combine(host.DataDirectory, "progress"), "pages%23*.json").Length == 1);
-        }
-        finally
-        {
-            File.Delete(Path.Combine(host.DataDirectory, "style", "settings.json"));
-        }
+        host.Click(".status-page");
+        host.WaitFor(_ => host.Page() is (1, var total) && total > 2 * chapterPages);
+        host.WaitFor(_ => Directory.GetFiles(Path.Combine(host.DataDirectory, "progress"), "pages%23*.json").Length == 1);
     }
 }

@@ -10,8 +10,8 @@ public sealed class OpenAndReadTests(ReaderHost host)
         host.OpenReader("open", expectedText: "Chapter 1 paragraph 1.");
 
         Assert.Equal("Open Book · Ann Author", host.Text(".reader-header-title"));
-        host.WaitFor(_ => host.Status() is ("1/2", var page) && page.EndsWith('/' + page.Split('/')[1]) && int.Parse(page.Split('/')[1]) > 1);
-        Assert.StartsWith("1/", host.Status().Page);
+        host.WaitFor(_ => host.Status().Chapter == "1/2" && host.Page().Pages > 1);
+        Assert.Equal(1, host.Page().Page);
         Assert.Matches(@"^\d+\.\d%", host.Text(".status-percent"));
     }
 
