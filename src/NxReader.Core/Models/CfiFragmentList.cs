@@ -28,7 +28,7 @@ public sealed class CfiFragmentList
     {
         Order(ref startCfi, ref endCfi);
         return _fragments
-            .Where(f => Compare(f.StartCfi, endCfi) <= 0 && Compare(f.EndCfi, startCfi) >= 0)
+            .Where(f => Compare(f.StartCfi, endCfi) < 0 && Compare(f.EndCfi, startCfi) > 0)
             .Select(f => f.ReadCount)
             .DefaultIfEmpty(0)
             .Max();

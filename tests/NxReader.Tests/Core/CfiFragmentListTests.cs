@@ -39,6 +39,7 @@ public class CfiFragmentListTests
         Assert.Equal(2, list.GetMaxReadCount(At(0, 0), At(0, 30)));
         Assert.Equal(1, list.GetMaxReadCount(At(0, 10), At(0, 11)));
         Assert.Equal(0, list.GetMaxReadCount(At(0, 20), At(0, 30)));
+        Assert.Equal(0, list.GetMaxReadCount(At(0, 12), At(0, 20))); // only touches the read range's end
         // Seeing a range again keeps its counts.
         list.AddFragment(At(0, 0), At(0, 30), 0);
         Assert.Equal(2, list.GetMaxReadCount(At(0, 4), At(0, 4, 5)));
