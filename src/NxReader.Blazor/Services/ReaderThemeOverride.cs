@@ -26,6 +26,7 @@ public sealed class ReaderThemeOverride : IReaderThemeOverride
 
     public Task SetAsync(string id, string? backgroundSeedHex)
     {
+        _active.Remove(id);
         _active[id] = backgroundSeedHex;
         return UpdateCurrentAsync();
     }
@@ -53,5 +54,5 @@ public sealed class ReaderThemeOverride : IReaderThemeOverride
         }
     }
 
-    private readonly Dictionary<string, string?> _active = new();
+    private readonly OrderedDictionary<string, string?> _active = new();
 }

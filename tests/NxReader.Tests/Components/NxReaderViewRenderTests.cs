@@ -79,6 +79,7 @@ public sealed class NxReaderViewRenderTests : BunitContext
     {
         ClickUntil("button.reader-action-btn:not(.reader-action-btn--menu)", () => _view.FindAll(".sx-drawer-title").Any(t => t.TextContent == "Reading style"));
 
+        await _themeOverride.SetAsync("b2", "#123456"); // a reader mounted later: the view's next change wins again
         _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").Click();
         _view.Find(".style-toggle input[role=switch]").Change(true); // invert, enabled by the preset
         Assert.Contains("style-theme-btn--active", _view.FindAll(".style-theme-btn").Single(b => b.TextContent == "Paper").ClassName);
