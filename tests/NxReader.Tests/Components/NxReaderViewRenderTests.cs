@@ -7,7 +7,9 @@ using NxReader.Blazor.Components;
 using NxReader.Blazor.Services;
 using NxReader.Core;
 using NxReader.Core.Contracts;
+using NxReader.Core.Models;
 using NxReader.Core.Services;
+using static NxReader.Tests.Core.Cfi;
 
 namespace NxReader.Tests.Components;
 
@@ -72,6 +74,44 @@ public sealed class NxReaderViewRenderTests : BunitContext
 
         _view.Find(".sx-drawer-close").Click();
         Assert.Empty(_view.FindAll(".sx-drawer"));
+    }
+
+    // Opens the Chapters drawer from the menu and clicks the chapter's row.
+    private void JumpToChapter(int chapter)
+    {
+        ClickUntil("button.reader-action-btn--menu", () => _view.FindAll("[role=menuitem]").Count > 0);
+        _view.FindAll("[role=menuitem]").Single(i => i.TextContent == "Chapters").Click();
+        _view.FindAll(".reader-panel-row button")[chapter - 1].Click();
+        _view.WaitForAssertion(() => Assert.Equal($"{chapter}/2", _view.Find(".status-chapter").TextContent));
+    }
+
+    [Fact]
+    public async Task A_chapter_jump_saves_the_new_chapter_at_its_first_page()
+    {
+        JumpToChapter(2);
+        await _view.InvokeAsync(() => _view.Instance.OnPagePositionChanged(3, 5, At(1, 4), At(1, 5))); // the frame turned to page 3
+        JumpToChapter(1);
+
+        var positions = Services.GetRequiredService<IReadingPositionStore>();
+        await _view.WaitForAssertionAsync(async () =>
+        {
+            var saved = await positions.GetAsync("b1");
+            Assert.Equal((0, (int?)1), (saved!.ChapterIndex, saved.PageNumber));
+        });
+    }
+
+    [Fact]
+    public async Task A_bookmark_of_a_chapter_the_cached_page_map_lacks_is_not_on_every_page()
+    {
+        await Services.GetRequiredService<IBookmarkStore>().AddAsync("b1", new BookmarkEntry("m1", "b1", 1, At(1, 9), "note", DateTimeOffset.UtcNow));
+        // A page map cached when the book had one chapter.
+        await _view.InvokeAsync(() => _view.Instance.OnBackgroundPaginationComplete(
+            $$"""{"allPaginated":true,"data":[{"key":0,"value":[{"cfi":"{{At(0, 0)}}"},{"cfi":"{{At(0, 2)}}"}]}]}"""));
+        JumpToChapter(2);
+        await _view.InvokeAsync(() => _view.Instance.OnPagePositionChanged(1, 5, At(1, 0), At(1, 1)));
+
+        await _view.InvokeAsync(_view.Instance.GotoNextPageAsync);
+        Assert.Empty(_view.FindAll(".reader-bookmark-fab--active"));
     }
 
     [Fact]

@@ -80,7 +80,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         // 跨章时保存一次新章起点位置。
         await PositionStore.SetAsync(
             BookId,
-            CreateReadingPosition(ChapterIndex, cfi: null),
+            CreateReadingPosition(ChapterIndex, cfi: null, pageNumber: 1),
             CancellationToken.None);
 
         var bookmarks = await BookmarkStore.ListAsync(BookId, CancellationToken.None);
@@ -587,7 +587,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
                     }
 
                     var bookmarkLocal = _paginationData.ChapterLocalIndexOf(bookmark.Cfi, ChapterIndex);
-                    if (bookmarkLocal >= visibleStartLocal && bookmarkLocal <= visibleEndLocal)
+                    if (bookmarkLocal >= 0 && bookmarkLocal >= visibleStartLocal && bookmarkLocal <= visibleEndLocal)
                     {
                         result.Add(bookmark);
                     }
@@ -638,7 +638,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
 
         if (!string.IsNullOrWhiteSpace(_viewportStartCfi) && !string.IsNullOrWhiteSpace(_viewportEndCfi))
         {
-            if (_paginationData is not null)
+            if (_paginationData is not null && _paginationData.ChapterRanges.ContainsKey(ChapterIndex))
             {
                 var visibleStartLocal = _paginationData.ChapterLocalIndexOf(_viewportStartCfi, ChapterIndex);
                 var visibleEndLocal = _paginationData.ChapterLocalIndexOf(_viewportEndCfi, ChapterIndex);
