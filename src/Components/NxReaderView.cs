@@ -709,6 +709,10 @@ public partial class NxReaderView : ComponentBase, IDisposable
             {
                 return;
             }
+            catch (Microsoft.JSInterop.JSException)
+            {
+                // Navigation may fail if another JS function was still running.
+            }
 
             if (!chapCt.IsCancellationRequested)
             {
@@ -817,6 +821,10 @@ public partial class NxReaderView : ComponentBase, IDisposable
         catch (OperationCanceledException)
         {
             return;
+        }
+        catch (Microsoft.JSInterop.JSException)
+        {
+            // Navigation may fail if another JS function was still running.
         }
 
         if (!ct.IsCancellationRequested)
