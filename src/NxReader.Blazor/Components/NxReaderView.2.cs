@@ -723,7 +723,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
 
         var byLength = (double)prefix / a.Length;
         var byCandidate = (double)prefix / b.Length;
-        return Math.Max(byLength, byCandidate);
+        return Math.Min(byLength, byCandidate);
     }
 
     private static bool TryReadFromEpubArchive(string localPath, out byte[]? bytes, out string? error)

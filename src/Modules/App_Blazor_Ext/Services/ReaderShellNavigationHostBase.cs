@@ -155,6 +155,7 @@ public abstract class ReaderShellNavigationHostBase : IReaderShellNavigationHost
     {
         var previousGlobalPageId = closeContext?.PreviousGlobalPageId;
         if (!string.IsNullOrWhiteSpace(previousGlobalPageId) &&
+            string.Equals(_globalPages.ActivePageId, closingPageId, StringComparison.Ordinal) &&
             _globalPages.Pages.Any(p => string.Equals(p.Id, previousGlobalPageId, StringComparison.Ordinal)))
         {
             return previousGlobalPageId;

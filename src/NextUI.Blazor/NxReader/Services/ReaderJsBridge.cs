@@ -155,6 +155,10 @@ public sealed class ReaderJsBridge : IReaderJsBridge
         {
             /* expected during navigation */
         }
+        catch (TaskCanceledException)
+        {
+            /* page busy: the streamed sentences are dropped */
+        }
     }
 
     public async Task SetParallelTranslationSessionAsync(string frameId, int sessionId)
@@ -248,6 +252,14 @@ public sealed class ReaderJsBridge : IReaderJsBridge
         {
             Console.WriteLine($"[JsBridge] PushStreamedCV JSException: {ex.Message}");
         }
+        catch (JSDisconnectedException)
+        {
+            /* expected during navigation */
+        }
+        catch (TaskCanceledException)
+        {
+            /* page busy: the streamed sentences are dropped */
+        }
     }
 
     public async Task PushAnnotationResultAsync(string frameId, string resultJson)
@@ -264,6 +276,10 @@ public sealed class ReaderJsBridge : IReaderJsBridge
         catch (JSDisconnectedException)
         {
             /* expected during navigation */
+        }
+        catch (TaskCanceledException)
+        {
+            /* page busy: the annotation result is dropped */
         }
     }
 

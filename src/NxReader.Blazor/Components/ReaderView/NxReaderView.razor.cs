@@ -562,6 +562,8 @@ public partial class NxReaderView : ComponentBase, IDisposable
         catch (Microsoft.JSInterop.JSException ex)
         {
             _readAloudActive = false;
+            ReadAloudPlugin.OnHighlightChanged -= OnReadAloudHighlight;
+            ReadAloudPlugin.OnPlaybackEnded -= OnReadAloudEnded;
             StatusMessage = string.Format(L("Reader.ReadAloudError"), ex.Message);
             await InvokeAsync(StateHasChanged);
         }
