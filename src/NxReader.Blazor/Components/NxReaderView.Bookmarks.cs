@@ -60,7 +60,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         if (_backgroundPaginationStarted)
         {
             // 用户跨章时把目标章加入优先队列
-            JsBridge.PrioritizeBackgroundChapterAsync(index);
+            _ = JsBridge.PrioritizeBackgroundChapterAsync(index);
         }
         Book = null;
         HtmlContent = null;
@@ -399,14 +399,14 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 && IsChapterPaginationReady(ChapterIndex)
                 && _paginationData is not null
                 && _paginationData.ChapterRanges.TryGetValue(ChapterIndex, out var range)
-                && range.Item2 > 0)
+                && range.Count > 0)
             {
                 // 从分页缓存用 CFI 查本地索引，命中时更新当前页号。
                 var startLocalIndex = _paginationData.ChapterLocalIndexOf(_viewportStartCfi, ChapterIndex);
                 if (startLocalIndex >= 0)
                 {
-                    _chapterPage = Math.Clamp(startLocalIndex + 1, 1, range.Item2);
-                    _chapterTotalPages = range.Item2;
+                    _chapterPage = Math.Clamp(startLocalIndex + 1, 1, range.Count);
+                    _chapterTotalPages = range.Count;
                     if (!_isScrubbing)
                     {
                         _scrubberValue = CalculateCurrentPercentage();

@@ -585,7 +585,7 @@ if (scrollContainer) {{
         ClearPendingBookmarkNavigation(bookmark.BookmarkId);
         await RefreshNavigationNoticeAsync();
         ActivePanel = ReaderPanel.None;
-        await CueBookmarkAsyncAfterNavigation(bookmark.Cfi);
+        await CueBookmarkAfterNavigationAsync(bookmark.Cfi);
         return true;
     }
 
@@ -604,7 +604,7 @@ if (scrollContainer) {{
             }
             catch (Exception ex)
             {
-                System.Console.Error.WriteLine($"[JumpToBookmark] {ex}");
+                Console.Error.WriteLine($"[JumpToBookmark] {ex}");
             }
         });
     }
@@ -639,8 +639,7 @@ if (scrollContainer) {{
         if (string.IsNullOrWhiteSpace(cfi))
             return 0;
 
-        var scrollMode = EffectiveScrollMode;
-        if (scrollMode is not ("h-paged" or "v-paged"))
+        if (EffectiveScrollMode is not ("h-paged" or "v-paged"))
             return 0;
 
         // If the navigation target CFI is already inside the currently visible viewport,
@@ -677,8 +676,7 @@ if (scrollContainer) {{
     /// </summary>
     private bool IsChapterPaginationReady(int chapterIndex)
     {
-        var scrollMode = EffectiveScrollMode;
-        if (scrollMode is not ("h-paged" or "v-paged"))
+        if (EffectiveScrollMode is not ("h-paged" or "v-paged"))
             return true;
 
         if (_paginationData is null)
@@ -728,8 +726,7 @@ if (scrollContainer) {{
 
     private async Task<bool> TryQueuePagedChapterNavigationAsync(int targetChapter, double chapterFraction)
     {
-        var scrollMode = EffectiveScrollMode;
-        if (scrollMode is not ("h-paged" or "v-paged"))
+        if (EffectiveScrollMode is not ("h-paged" or "v-paged"))
             return false;
         if (!_showBookPage || targetChapter == ChapterIndex)
             return false;

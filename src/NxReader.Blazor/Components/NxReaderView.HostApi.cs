@@ -56,7 +56,6 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 continue;
             }
 
-            int bookmarkPage;
             if (usesPagedBookmarkTracking)
             {
                 var preciseBookmarkTargetPage = await TryGetPreciseBookmarkTargetPageAsync(bookmarkCfi);
@@ -79,7 +78,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 if (cmpStart >= 0 && cmpEnd <= 0)
                     inView.Add(bm);
             }
-            else if (usesPagedBookmarkTracking && TryGetBookmarkTargetPage(bookmarkCfi, out bookmarkPage) && bookmarkPage == _chapterPage)
+            else if (usesPagedBookmarkTracking && TryGetBookmarkTargetPage(bookmarkCfi, out var bookmarkPage) && bookmarkPage == _chapterPage)
                 inView.Add(bm);
         }
 
@@ -120,7 +119,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         // Detect individual bookmark enter: only show indicator by the sidebar-targeted bookmark.
         // If no sidebar-targeted bookmark is in view, skip indicator entirely.
         var currentCfiSet = new HashSet<string>(inView.Where(b => b.Cfi != null).Select(b => b.Cfi!));
-        var viewportBookmarksChanged = !_previousViewportCfis!.SetEquals(currentCfiSet);
+        var viewportBookmarksChanged = !_previousViewportCfis.SetEquals(currentCfiSet);
         if (_viewportCfiInitialized)
         {
             // Only show indicator for the bookmark referenced by the pending navigation, if any.
@@ -559,7 +558,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
             // Re-render UI so the pause/stop overlay icons appear
             await InvokeAsync(StateHasChanged);
         }
-        catch (Microsoft.JSInterop.JSException ex)
+        catch (JSException ex)
         {
             _readAloudActive = false;
             ReadAloudPlugin.OnHighlightChanged -= OnReadAloudHighlight;
@@ -586,7 +585,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         _ = InvokeAsync(async () =>
         {
             try { await JsBridge.HighlightTtsSentenceAsync(_frameId, sentenceIndex, _readAloudSpeed); }
-            catch (Microsoft.JSInterop.JSException) { }
+            catch (JSException) { }
         });
     }
 
@@ -620,7 +619,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         await JsBridge.SetLanguageConfigAsync(sourceLang, targetLang, trsLangs);
     }
 
-    /// <summary>Reapply current reader styles to the shadow root.</summary>
+    /// <summary>Reapply current reader styles to the content frame.</summary>
     public async Task ReapplyStylesAsync()
     {
         if (_stylesApplied)

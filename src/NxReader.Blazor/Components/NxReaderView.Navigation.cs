@@ -61,7 +61,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         while (left <= right)
         {
             int middle = (left + right) / 2;
-            int comparison = NxReader.Core.Models.CfiFragment.CompareStrings(pageStarts[middle], cfi);
+            int comparison = CfiFragment.CompareStrings(pageStarts[middle], cfi);
             if (comparison <= 0)
             {
                 answer = middle;
@@ -77,12 +77,12 @@ public partial class NxReaderView : ComponentBase, IDisposable
     }
 
     private bool IsParallelBookmarkTrackingEnabled()
-        => NxReader.Core.Services.ReaderModeState.GetReadingMode(PendingEasyReadMode) == 3;
+        => ReaderModeState.GetReadingMode(PendingEasyReadMode) == 3;
 
     private string GetPendingAnnotationModeLabel()
     {
-        int mode = NxReader.Core.Services.ReaderModeState.GetReadingMode(PendingEasyReadMode);
-        bool assisted = NxReader.Core.Services.ReaderModeState.IsAssistedReadingEnabled(PendingEasyReadMode);
+        int mode = ReaderModeState.GetReadingMode(PendingEasyReadMode);
+        bool assisted = ReaderModeState.IsAssistedReadingEnabled(PendingEasyReadMode);
         return mode switch
         {
             0 when assisted => "word",
@@ -121,11 +121,11 @@ public partial class NxReaderView : ComponentBase, IDisposable
 
     private async Task<bool> IsBookmarkVisibleAfterRefreshAsync(string cfi)
     {
-        bool visibleOnCurrentChapter = Bookmarks?.Any(b =>
+        bool bookmarkInCurrentChapter = Bookmarks?.Any(b =>
             b.ChapterIndex == ChapterIndex &&
             string.Equals(b.Cfi, cfi, StringComparison.Ordinal)) == true;
 
-        if (visibleOnCurrentChapter)
+        if (bookmarkInCurrentChapter)
         {
             return _viewportBookmarks?.Any(b => string.Equals(b.Cfi, cfi, StringComparison.Ordinal)) == true;
         }
@@ -157,7 +157,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         }
     }
 
-    private async Task CueBookmarkAsyncAfterNavigation(string cfi)
+    private async Task CueBookmarkAfterNavigationAsync(string cfi)
     {
         await WaitForBookmarkNavigationLayoutAsync();
         await CueBookmarkAsync(cfi);
@@ -405,7 +405,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         if (requiresPaginationForPagedMode && !IsChapterPaginationReady(ChapterIndex))
         {
             _pendingBookmarkNavigation = pendingBookmarkNavigation is null
-                ? new PendingBookmarkNavigation(string.Empty, ChapterIndex, cfi!, showIndicator)
+                ? new PendingBookmarkNavigation(string.Empty, ChapterIndex, cfi, showIndicator)
                 : pendingBookmarkNavigation with { ShowIndicator = showIndicator };
             await NotifyPaginationPendingAsync(ChapterIndex);
             return;
@@ -416,7 +416,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
             bool bookmarkVisibleAfterNavigation = false;
             for (int attempt = 0; attempt < 2 && !bookmarkVisibleAfterNavigation; attempt++)
             {
-                int targetPage = await TryGetPreciseBookmarkTargetPageAsync(cfi!);
+                int targetPage = await TryGetPreciseBookmarkTargetPageAsync(cfi);
                 if (targetPage <= 0 && !TryGetBookmarkTargetPage(cfi, out targetPage))
                     targetPage = 0;
 
@@ -514,8 +514,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
 
         InvokeAsync(async () =>
         {
-            var updated = await ReadingStyleService.LoadAsync();
-            _styleSettings = updated;
+            _styleSettings = await ReadingStyleService.LoadAsync();
             if (_stylesApplied)
             {
                 await SyncReaderThemeOverrideAsync();
@@ -576,10 +575,10 @@ public partial class NxReaderView : ComponentBase, IDisposable
         }
 
         var match = Regex.Match(cfi, "!/4/(\\d+):(\\d+)");
-        if (!match.Success || !int.TryParse(match.Groups[1].Value, out var offset) || !int.TryParse(match.Groups[2].Value, out var charOffset))
+        if (!match.Success || !int.TryParse(match.Groups[1].Value, out var blockStep) || !int.TryParse(match.Groups[2].Value, out var charOffset))
             return false;
 
-        var blockIndex = Math.Max(0, (offset / 2) - 1);
+        var blockIndex = Math.Max(0, (blockStep / 2) - 1);
         return blockIndex == 0 && charOffset == 0;
     }
 

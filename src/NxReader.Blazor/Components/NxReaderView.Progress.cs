@@ -74,7 +74,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 // Recalibrate threshold using the maximum readCount from overlapping
                 // existing fragments, the estimated text size and the book language.
                 var existingMax = _cfiFragments.GetMaxReadCount(startCfi, endCfi);
-                _dwellThresholdMs = Core.Models.DwellThresholdEstimator.EstimateMs(
+                _dwellThresholdMs = DwellThresholdEstimator.EstimateMs(
                     EstimateCharCount(startCfi, endCfi), existingMax, BookLanguage);
             }
         }
@@ -188,7 +188,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
                         {
                             await NavigateToChapterPageAsync(targetPage);
                         }
-                        catch (Microsoft.JSInterop.JSException)
+                        catch (JSException)
                         {
                             // Page navigation fails if another JS function
                             // was already running.  Ignore.
@@ -210,9 +210,9 @@ public partial class NxReaderView : ComponentBase, IDisposable
         // transition waits for the last page, hold until it is reached.
         if (_transitionDir is not null && !_transitionFading)
         {
-            bool wrongDirection = _transitionWaitForLastPage
+            bool lastPageNotReached = _transitionWaitForLastPage
                                   && totalPages > 0 && currentPage < totalPages;
-            if (wrongDirection)
+            if (lastPageNotReached)
             {
                 // Last page not reached yet: keep waiting.
                 InvokeAsync(StateHasChanged);
@@ -291,16 +291,16 @@ public partial class NxReaderView : ComponentBase, IDisposable
     [JSInvokable]
     public async Task OnBackgroundChapterPaginated(int chapterIndex, string paginationJson)
     {
-        var pg = PaginationData.FromJson(paginationJson);
-        if (pg is null || pg.TotalPages <= 0) return;
+        var chapterPagination = PaginationData.FromJson(paginationJson);
+        if (chapterPagination is null || chapterPagination.TotalPages <= 0) return;
 
         if (_paginationData is not null)
         {
-            _paginationData = PaginationData.MergeChapter(_paginationData, chapterIndex, pg);
+            _paginationData = PaginationData.MergeChapter(_paginationData, chapterIndex, chapterPagination);
         }
         else
         {
-            _paginationData = pg;
+            _paginationData = chapterPagination;
         }
 
         if (chapterIndex == ChapterIndex)
@@ -709,7 +709,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
             {
                 return;
             }
-            catch (Microsoft.JSInterop.JSException)
+            catch (JSException)
             {
                 // Navigation may fail if another JS function was still running.
             }
@@ -822,7 +822,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         {
             return;
         }
-        catch (Microsoft.JSInterop.JSException)
+        catch (JSException)
         {
             // Navigation may fail if another JS function was still running.
         }
@@ -871,7 +871,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 if (UsesPagedChapterNavigation())
                     await SyncViewportBookmarkStateAfterPagedNavigationAsync(_chapterPage);
             }
-            catch (Microsoft.JSInterop.JSException)
+            catch (JSException)
             {
                 // Navigation may fail if another JS function was still running.
             }
@@ -970,7 +970,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 if (UsesPagedChapterNavigation())
                     await SyncViewportBookmarkStateAfterPagedNavigationAsync(_chapterPage);
             }
-            catch (Microsoft.JSInterop.JSException)
+            catch (JSException)
             {
                 // Navigation may fail if another JS function was still running.
             }

@@ -4,7 +4,6 @@ using NxReader.Core;
 using System;
 using System.Text.Json;
 
-#nullable enable
 namespace NxReader.Blazor.Components;
 
 public partial class NxReaderView : ComponentBase, IDisposable

@@ -51,7 +51,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         ("1", "1"),
         ("2", "2"),
     ];
-    private static readonly (string Key, double? MaxWidthRem)[] ColumnGapPresets =
+    private static readonly (string Key, double? GapRem)[] ColumnGapPresets =
     [
         ("3rem", 3),
         ("4rem", 4),
@@ -120,12 +120,12 @@ public partial class NxReaderView : ComponentBase, IDisposable
     private sealed record SentenceDto(int Index, string Text);
     private int _positionLoadGeneration = -1;
     private int _currentChapterPaginationGeneration = -1;
-    private NxReader.Core.Models.CfiFragmentList _cfiFragments = new((IEnumerable<CfiFragment>?)null);
+    private CfiFragmentList _cfiFragments = new(null);
     private int _dwellSpineIndex = -1;
-    private int _dwellThresholdMs = 5000;
+    private int _dwellThresholdMs = DwellThresholdEstimator.DefaultMs;
     private HashSet<string> _previousViewportCfis = [];
     private readonly HashSet<string> _bookmarkSnippetRepairedChapters = new(StringComparer.Ordinal);
-    private NxReader.Core.Models.ReadingStyleSettings _styleSettings = NxReader.Core.Models.ReadingStyleSettings.Default;
+    private ReadingStyleSettings _styleSettings = ReadingStyleSettings.Default;
     private int _readAloudSpeed = 1;
     private int _navigationNoticeDelayMs = 300;
     private int _navigationNoticeMinVisibleMs = 2000;

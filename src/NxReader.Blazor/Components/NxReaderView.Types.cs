@@ -4,7 +4,7 @@ namespace NxReader.Blazor.Components;
 
 public partial class NxReaderView : ComponentBase, IDisposable
 {
-    private sealed partial record ReadFileRequest(
+    private sealed record ReadFileRequest(
         string Url,
         string? ResponseType,
         string? MimeType);

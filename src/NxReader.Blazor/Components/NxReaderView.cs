@@ -27,16 +27,16 @@ public partial class NxReaderView : ComponentBase, IDisposable
     [Inject] private NxReaderOptions Options { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
     [Inject] private NxReader.Blazor.Services.IReaderJsBridge JsBridge { get; set; } = default!;
-    [Inject] private NextUI.Core.IThemeState ThemeState { get; set; } = default!;
+    [Inject] private IThemeState ThemeState { get; set; } = default!;
     [Inject] private IServiceProvider ServiceProvider { get; set; } = default!;
 
     [Parameter] public int InitialChapter { get; set; } = 0;
     [Parameter] public EventCallback OnRequestClose { get; set; }
     [Parameter] public EventCallback<int> OnChapterChanged { get; set; }
     [Parameter] public RenderFragment? HeaderExtra { get; set; }
-    [Inject] private NextUI.Core.INextUILocalizer _localizer { get; set; } = default!;
+    [Inject] private INextUILocalizer Localizer { get; set; } = default!;
 
-    [Parameter] public NxReader.Core.Contracts.Plugins.IReaderEasyReadPlugin? EasyReadPlugin { get; set; }
+    [Parameter] public IReaderEasyReadPlugin? EasyReadPlugin { get; set; }
     [Parameter] public Func<ReaderTranslateWordsRequest, Task<string?>>? TranslateWordsHandler { get; set; }
     [Parameter] public int PendingEasyReadMode { get; set; }
     [Parameter] public bool UseNavBarSlots { get; set; }
@@ -65,17 +65,17 @@ public partial class NxReaderView : ComponentBase, IDisposable
                 _cfiFragments.ClearAll();
                 break;
             case "chapter":
-                if (_paginationData?.ChapterRanges.TryGetValue(ChapterIndex, out var cr) == true)
+                if (_paginationData?.ChapterRanges.TryGetValue(ChapterIndex, out var chapterRange) == true)
                 {
-                    if (cr.StartIndex == 0 && cr.Count >= _paginationData.TotalPages)
+                    if (chapterRange.StartIndex == 0 && chapterRange.Count >= _paginationData.TotalPages)
                     {
                         _cfiFragments.ClearAll();
                     }
-                    else if (cr.StartIndex < _paginationData.AllCfis.Count &&
-                             cr.StartIndex + cr.Count - 1 < _paginationData.AllCfis.Count)
+                    else if (chapterRange.StartIndex < _paginationData.AllCfis.Count &&
+                             chapterRange.StartIndex + chapterRange.Count - 1 < _paginationData.AllCfis.Count)
                     {
-                        var startCfi = _paginationData.AllCfis[cr.StartIndex];
-                        var endCfi = _paginationData.AllCfis[Math.Min(cr.StartIndex + cr.Count - 1, _paginationData.AllCfis.Count - 1)];
+                        var startCfi = _paginationData.AllCfis[chapterRange.StartIndex];
+                        var endCfi = _paginationData.AllCfis[Math.Min(chapterRange.StartIndex + chapterRange.Count - 1, _paginationData.AllCfis.Count - 1)];
                         _cfiFragments.ClearRange(startCfi, endCfi);
                     }
                 }
@@ -213,16 +213,16 @@ public partial class NxReaderView : ComponentBase, IDisposable
     // ── Read Aloud ──
     private bool _readAloudActive;
 
-    // Read Aloud
-    private NxReader.Core.Contracts.Plugins.IReaderReadAloudPlugin? ReadAloudPlugin { get; set; }
-    private NxReader.Core.Contracts.Plugins.IReaderAnnotationPlugin? AnnotationPlugin { get; set; }
-    private NxReader.Core.Contracts.Plugins.IReaderDictionaryPlugin? DictionaryPlugin { get; set; }
-    private NxReader.Core.Contracts.Plugins.IReaderWordbookPlugin? WordbookPlugin { get; set; }
-    private NxReader.Core.Contracts.Plugins.IReaderWordLearningPlugin? WordLearningPlugin { get; set; }
-    private string L(string key) => _localizer[key];
+    // Plugins
+    private IReaderReadAloudPlugin? ReadAloudPlugin { get; set; }
+    private IReaderAnnotationPlugin? AnnotationPlugin { get; set; }
+    private IReaderDictionaryPlugin? DictionaryPlugin { get; set; }
+    private IReaderWordbookPlugin? WordbookPlugin { get; set; }
+    private IReaderWordLearningPlugin? WordLearningPlugin { get; set; }
+    private string L(string key) => Localizer[key];
 
     private List<KeyValuePair<string, string>> CurrentFontFamilies => FontService.GetFontFamilyList(BookLanguage);
-    private string CurrentFontKey => _styleSettings.GetFontFamilyKey(BookLanguage);
+    private string? CurrentFontKey => _styleSettings.GetFontFamilyKey(BookLanguage);
     private string CurrentFontCss => FontService.GetFontFamilyCss(BookLanguage, CurrentFontKey) ?? "inherit";
     private string TitleText => Book is null ? L("Reader.Title") : $"{Book.Title}{(string.IsNullOrWhiteSpace(Book.Author) ? "" : " · " + Book.Author)}";
     private string? BookLanguage => Book?.Language;
@@ -231,11 +231,11 @@ public partial class NxReaderView : ComponentBase, IDisposable
     protected override void OnInitialized()
     {
         ThemeState.Changed += OnThemeChanged;
-        ReadAloudPlugin = ServiceProvider.GetService<NxReader.Core.Contracts.Plugins.IReaderReadAloudPlugin>();
-        AnnotationPlugin = ServiceProvider.GetService<NxReader.Core.Contracts.Plugins.IReaderAnnotationPlugin>();
-        DictionaryPlugin = ServiceProvider.GetService<NxReader.Core.Contracts.Plugins.IReaderDictionaryPlugin>();
-        WordbookPlugin = ServiceProvider.GetService<NxReader.Core.Contracts.Plugins.IReaderWordbookPlugin>();
-        WordLearningPlugin = ServiceProvider.GetService<NxReader.Core.Contracts.Plugins.IReaderWordLearningPlugin>();
+        ReadAloudPlugin = ServiceProvider.GetService<IReaderReadAloudPlugin>();
+        AnnotationPlugin = ServiceProvider.GetService<IReaderAnnotationPlugin>();
+        DictionaryPlugin = ServiceProvider.GetService<IReaderDictionaryPlugin>();
+        WordbookPlugin = ServiceProvider.GetService<IReaderWordbookPlugin>();
+        WordLearningPlugin = ServiceProvider.GetService<IReaderWordLearningPlugin>();
         ChapterIndex = InitialChapter;
 
         ReadingStyleService.SettingsChanged += HandleStyleSettingsChanged;
@@ -273,7 +273,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
         _stylesApplied = false;
         _isLoading = true;
         _loadGeneration++;
-        _contentHidden = NxReader.Core.Services.ReaderModeState.GetReadingMode(PendingEasyReadMode) == 3;
+        _contentHidden = ReaderModeState.GetReadingMode(PendingEasyReadMode) == 3;
         _firstPositionReceived = false;
         Book = null;
         HtmlContent = null;
@@ -412,8 +412,8 @@ public partial class NxReaderView : ComponentBase, IDisposable
             if (string.IsNullOrWhiteSpace(cfi) && ChapterIndex > 0)
             {
                 // Fallback: chapter start (ChapterIndex > 0).
-                var startIndex = (ChapterIndex + 1) * 2;
-                cfi = $"epubcfi(/6/{startIndex}!/4/1:0)";
+                var spineStep = (ChapterIndex + 1) * 2;
+                cfi = $"epubcfi(/6/{spineStep}!/4/1:0)";
                 await PositionStore.SetAsync(BookId, CreateReadingPosition(ChapterIndex, cfi, 1));
             }
             _hasCfiOnLoad = !string.IsNullOrWhiteSpace(cfi);
@@ -468,8 +468,8 @@ public partial class NxReaderView : ComponentBase, IDisposable
             for (int i = 0; i < 20; i++)
             {
                 if (loadCt.IsCancellationRequested) return;
-                var iSize = await JsBridge.GetReaderIframeSizeAsync(_frameId);
-                if (iSize is not null && iSize.Length >= 2 && iSize[0] > 0 && iSize[1] > 0)
+                var iframeSize = await JsBridge.GetReaderIframeSizeAsync(_frameId);
+                if (iframeSize is not null && iframeSize.Length >= 2 && iframeSize[0] > 0 && iframeSize[1] > 0)
                     break;
                 await Task.Delay(50);
             }
@@ -489,8 +489,8 @@ public partial class NxReaderView : ComponentBase, IDisposable
                         var preciseTargetPage = savedPageNumber;
                         if (preciseTargetPage <= 0 && !string.IsNullOrWhiteSpace(cfi))
                         {
-                            preciseTargetPage = await TryGetPreciseBookmarkTargetPageAsync(cfi!);
-                            if (preciseTargetPage <= 0 && TryGetBookmarkTargetPage(cfi!, out var fallbackTargetPage))
+                            preciseTargetPage = await TryGetPreciseBookmarkTargetPageAsync(cfi);
+                            if (preciseTargetPage <= 0 && TryGetBookmarkTargetPage(cfi, out var fallbackTargetPage))
                                 preciseTargetPage = fallbackTargetPage;
                         }
 
@@ -503,7 +503,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
 
                     if (!restoredViaPage && !string.IsNullOrWhiteSpace(cfi))
                     {
-                        await JsBridge.RestoreCfiAsync(_frameId, cfi!);
+                        await JsBridge.RestoreCfiAsync(_frameId, cfi);
                         await WaitForContentLayoutStableAsync();
                     }
                 }
@@ -516,7 +516,7 @@ public partial class NxReaderView : ComponentBase, IDisposable
             if (loadCt.IsCancellationRequested) return;
 
             // Chapter content is ready for immediate reading; restore/reposition completed.
-            if (NxReader.Core.Services.ReaderModeState.GetReadingMode(PendingEasyReadMode) == 3)
+            if (ReaderModeState.GetReadingMode(PendingEasyReadMode) == 3)
                 await JsBridge.RebuildParallelContentAsync(_frameId);
 
             // Keep this in sync with the generation that started the current chapter load.

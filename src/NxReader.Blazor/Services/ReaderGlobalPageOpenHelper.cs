@@ -53,7 +53,7 @@ public static class ReaderGlobalPageOpenHelper
 		var values = ParseQueryValues(query);
 		values.Remove("globalPage");
 		values.Remove("globalPageRoute");
-		return values.Count > 0 ? ComposePathAndQuery(path, values) : ComposePathAndQuery(path, values);
+		return ComposePathAndQuery(path, values);
 	}
 
 	public static bool TryGetGlobalPageState(string? browserRoute, out string pageId, out string pageRoute)

@@ -743,7 +743,7 @@
     _getViewportRange: function (frameId) {
       var s = live(frameId);
       if (!s) return null;
-      var rt = R(s), a = rt.generateCFI(s.c), b = rt.generateEndCFI(s.c), texts = R(s).blockTexts(s.c), ids = [], parts = [];
+      var rt = R(s), a = rt.generateCFI(s.c), b = rt.generateEndCFI(s.c), texts = rt.blockTexts(s.c), ids = [], parts = [];
       for (var i = a.blockIndex; i <= b.blockIndex && i < texts.length; i++) {
         var t = texts[i].slice(i === a.blockIndex ? a.charOffset : 0, i === b.blockIndex ? b.charOffset + 1 : undefined);
         if (t.trim()) { ids.push('p' + i); parts.push(t); }
